@@ -106,7 +106,7 @@ public class MailTests
     {
         var server = new Server(login: true);
 
-        var r = Send(kind, server.Port, user: "user", password: "secret"); Console.Error.WriteLine(r); Assert.Equal("Sent", r);
+        Assert.Equal("Sent", Send(kind, server.Port, user: "user", password: "secret"));
         Assert.StartsWith("Les paramètres d'authentification sont incorrects",
             Send(kind, server.Port, user: "user", password: "wrong"));
         Assert.Single(server.Received);
