@@ -53,8 +53,8 @@ public class MailTests
     }
 
     // Each case runs against both classes: their properties carry the same values under the names each one uses.
-    static string Send(string kind, int port, ushort security = 0, string to = "to@example.com", string cc = "",
-        string bcc = "", string text = "Hello", string html = "", string attachment = "", string user = "", string password = "")
+    static string Send(string kind, int port, ushort security = 0, string? to = "to@example.com", string? cc = "",
+        string? bcc = "", string? text = "Hello", string html = "", string attachment = "", string? user = "", string password = "")
     {
         if (kind == "SendEmail")
             return new SendEmail.EnvoiMailClass
@@ -99,6 +99,18 @@ public class MailTests
         var (_, message) = Assert.Single(server.Received);
         Assert.Equal("<p>Hello</p>", message.HtmlBody?.Trim());
         Assert.Null(message.TextBody);
+    }
+
+    [Theory, InlineData("SendEmail"), InlineData("SendMailSecure")]
+    public void UnsetAddressesTextAndUsernameAreLeftOut(string kind)
+    {
+        var server = new Server();
+
+        Assert.Equal("Sent", Send(kind, server.Port, to: "a@example.com", cc: null, bcc: null, text: null,
+            html: "<p>Hello</p>", user: null));
+        Assert.Equal("Sent", Send(kind, server.Port, to: null, bcc: "b@example.com", text: null, html: "<p>Hello</p>"));
+        Assert.Equal(new[] { "a@example.com", "b@example.com" }, server.Received.Select(r => Assert.Single(r.Recipients)));
+        Assert.All(server.Received, r => Assert.Equal("<p>Hello</p>", r.Message.HtmlBody?.Trim()));
     }
 
     [Theory, InlineData("SendEmail"), InlineData("SendMailSecure")]

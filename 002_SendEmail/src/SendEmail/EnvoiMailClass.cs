@@ -128,22 +128,22 @@ namespace SendEmail
 			email_message.From.Add(new MailboxAddress(m_sender, m_sender));
 
 			// Addresses are separated by ';'; entries failing ValidMail are dropped without
-			// notice, so a message can reach Send with no valid To recipient. A null list throws
-			// here, before any error message can be returned.
-			string[] _tmpi=m_toaddress.Split(';');
+			// notice, so a message can reach Send with no valid To recipient. A null list counts
+			// as empty.
+			string[] _tmpi=(m_toaddress ?? "").Split(';');
 			foreach(string tmpi in _tmpi)
 			{
 				// The address doubles as the display name.
 				if (ValidMail(tmpi)) email_message.To.Add(new MailboxAddress(tmpi, tmpi));
 			}
 				
-			string[] _tmpc= m_ccaddress.Split(';');
+			string[] _tmpc= (m_ccaddress ?? "").Split(';');
 			foreach(string tmpc in _tmpc)
 			{
 				if (ValidMail(tmpc)) email_message.Cc.Add(new MailboxAddress(tmpc, tmpc));
 			}
 				
-			string[] _tmpb = m_cciaddress.Split(';');
+			string[] _tmpb = (m_cciaddress ?? "").Split(';');
 			foreach(string tmpb in _tmpb)
 			{
 				if (ValidMail(tmpb)) email_message.Bcc.Add(new MailboxAddress(tmpb, tmpb));
@@ -159,8 +159,8 @@ namespace SendEmail
 			    builder.Attachments.Add(m_attachement);
 			}
 			// A non-empty text body wins and the HTML body is then ignored, so the two are never
-			// sent together; a null Msgtxt throws here.
-			if (m_msgtxt.Length > 0)
+			// sent together; a null Msgtxt counts as empty.
+			if (!String.IsNullOrEmpty(m_msgtxt))
 			{
 				builder.TextBody = m_msgtxt;
 			}
@@ -217,7 +217,7 @@ namespace SendEmail
 				client.AuthenticationMechanisms.Remove ("XOAUTH2");
 	
 				// Authentication
-				if (m_username.Length >0 ) {
+				if (!String.IsNullOrEmpty(m_username)) {
 					try
 					{
 						client.Authenticate (m_username, m_password);

@@ -142,7 +142,7 @@ namespace SendMailSecure
             //Adresse de l'expéditeur
             message.From.Add(new MailboxAddress(Sender, Sender));
             //Adresse des destinataires
-            var splitarray = ToAddress.Split(';');
+            var splitarray = (ToAddress ?? "").Split(';');
             foreach (string toAddress in splitarray)
             {
                 if (ValidMail(toAddress))
@@ -153,7 +153,7 @@ namespace SendMailSecure
                 }
             }
             //Adresses en copie
-            var splitArrayCc = CcAddress.Split(';');
+            var splitArrayCc = (CcAddress ?? "").Split(';');
             foreach (string ccaddress in splitArrayCc)
             {
                 if (ValidMail(ccaddress))
@@ -162,7 +162,7 @@ namespace SendMailSecure
                 }
             }
             //Adresses CCI
-            var splitArrayCci = CciAddress.Split(';');
+            var splitArrayCci = (CciAddress ?? "").Split(';');
             foreach (string cciaddress in splitArrayCci)
             {
                 if (ValidMail(cciaddress))
@@ -181,7 +181,7 @@ namespace SendMailSecure
                 bodybuilder.Attachments.Add(Attachement);
             }
             //Corps du message
-            if (Msgtxt.Length > 0)
+            if (!String.IsNullOrEmpty(Msgtxt))
             {
                 bodybuilder.TextBody = Msgtxt;
             }
@@ -230,10 +230,10 @@ namespace SendMailSecure
                 // PLAIN or LOGIN. This must run after Connect, which fills the mechanism list, and
                 // before Authenticate.
                 client.AuthenticationMechanisms.Remove("XOAUTH2");
-                // Login is attempted only when Username is non-empty. An empty Username sends
+                // Login is attempted only when Username is non-empty. An empty or null Username sends
                 // without authentication, and the server may then refuse the recipients during
                 // Send.
-                if (Username.Length > 0)
+                if (!String.IsNullOrEmpty(Username))
                 {
                     try
                     {
