@@ -91,25 +91,9 @@ namespace SendEmail
 		public String SenderAuto()
 		{
 			
-			// The properties read and write these same fields, so these assignments leave every
-			// value unchanged.
-			m_subject = this.Subject;
-			m_sender = this.Sender;
-			m_toaddress = this.Toaddress;
-			m_ccaddress = this.Ccaddress;
-			m_cciaddress = this.Cciaddress;
-			m_msgtxt = this.Msgtxt;
-			m_msghtml = this.Msghtml;
-			m_attachement = this.Attachement;
-			m_username = this.Username;
-			m_password = this.Password;
-			m_serversmtp = this.Serversmtp;
-			m_port = this.Port;
-			m_security = this.Security;
 			// A Timeout of 0 means unset and falls back to 30000, which MailKit reads as
 			// milliseconds (30 seconds); any other value up to 65535 is used as given.
 			if (this.Timeout == 0) m_timeout = 30000;
-			else m_timeout = this.Timeout;
 			
 			SecureSocketOptions tsec;
 			// Security codes: 0 none, 1 auto, 2 SSL on connect, 3 STARTTLS required, 4 STARTTLS if
@@ -130,23 +114,23 @@ namespace SendEmail
 			// Addresses are separated by ';'; entries failing ValidMail are dropped without
 			// notice, so a message can reach Send with no valid To recipient. A null list counts
 			// as empty.
-			string[] _tmpi=(m_toaddress ?? "").Split(';');
-			foreach(string tmpi in _tmpi)
+			string[] to_addresses=(m_toaddress ?? "").Split(';');
+			foreach(string to_address in to_addresses)
 			{
 				// The address doubles as the display name.
-				if (ValidMail(tmpi)) email_message.To.Add(new MailboxAddress(tmpi, tmpi));
+				if (ValidMail(to_address)) email_message.To.Add(new MailboxAddress(to_address, to_address));
 			}
 				
-			string[] _tmpc= (m_ccaddress ?? "").Split(';');
-			foreach(string tmpc in _tmpc)
+			string[] cc_addresses= (m_ccaddress ?? "").Split(';');
+			foreach(string cc_address in cc_addresses)
 			{
-				if (ValidMail(tmpc)) email_message.Cc.Add(new MailboxAddress(tmpc, tmpc));
+				if (ValidMail(cc_address)) email_message.Cc.Add(new MailboxAddress(cc_address, cc_address));
 			}
 				
-			string[] _tmpb = (m_cciaddress ?? "").Split(';');
-			foreach(string tmpb in _tmpb)
+			string[] bcc_addresses = (m_cciaddress ?? "").Split(';');
+			foreach(string bcc_address in bcc_addresses)
 			{
-				if (ValidMail(tmpb)) email_message.Bcc.Add(new MailboxAddress(tmpb, tmpb));
+				if (ValidMail(bcc_address)) email_message.Bcc.Add(new MailboxAddress(bcc_address, bcc_address));
 			}
 				
 			email_message.Subject = m_subject;
@@ -200,7 +184,7 @@ namespace SendEmail
 						client.Dispose();
 						return ErrorMessage;
 				}
-				catch (TimeoutException e)
+				catch (TimeoutException)
 				{
 						ErrorMessage = "Erreur le délai d'attente de la connexion a été dépassé.";
 						client.Dispose();
@@ -241,7 +225,7 @@ namespace SendEmail
 						client.Dispose();
 						return ErrorMessage;
 					}
-					catch (TimeoutException e)
+					catch (TimeoutException)
 					{
 						ErrorMessage = "Erreur le délai d'attente de l'authentification a été dépassé.";
 						client.Dispose();
