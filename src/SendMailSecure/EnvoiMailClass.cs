@@ -103,16 +103,11 @@ namespace SendMailSecure
             {
                 Timeout = 30000;
             }
-            else
-            {
-                Timeout = Timeout;
-            }
-            ushort localsecurity = Security;
             SecureSocketOptions sockopt;
             // Security codes are 0 None, 1 Auto, 2 SslOnConnect, 3 StartTls and 4
             // StartTlsWhenAvailable. Any other value gives an unencrypted connection. The mode
             // must match the port, for example 2 with port 465 or 3 with port 587.
-            switch (localsecurity)
+            switch (Security)
             {
                 case 0:
                     sockopt = SecureSocketOptions.None;//Aucune connexion securisée
